@@ -127,6 +127,8 @@ namespace MelveDex.Plugin.Verifone.Point.Standard.COM
 					mockPurchase.ManualEntry = finalizePreAuth.ManualEntry;
 
 					preAuthRequest = CreatePurchaseRequest(mockPurchase, forceMKE);
+					// The request's own PAYMENT_TYPE is added after CTROUTD, so the mock's goes.
+					preAuthRequest.Element("TRANSACTION").Element("PAYMENT_TYPE").Remove();
 
 					// The original transaction id is required; without it an exception is thrown
 					// and no document is returned.
