@@ -92,6 +92,36 @@ namespace MelveDex.Plugin.Verifone.Point.Standard.COM
 			return purchase;
 		}
 
+		/// <summary>
+		/// Sent in clear; with encryption on, REGISTER_ENCRYPTION carries the key alone.
+		/// </summary>
+		public static XDocument CreateRegisterRequest(string entryCode, string publicKey, bool encryption)
+		{
+			XDocument register = new XDocument(
+				new XElement("TRANSACTION",
+					new XElement("FUNCTION_TYPE", FunctionTypes.SECURITY.ToString()),
+					new XElement("COMMAND", (encryption ? CommandTypes.REGISTER_ENCRYPTION : CommandTypes.REGISTER).ToString())));
+
+			if (!encryption)
+			{
+				register.Element("TRANSACTION").Add(new XElement("ENTRY_CODE", entryCode));
+			}
+			register.Element("TRANSACTION").Add(new XElement("KEY", publicKey));
+
+			return register;
+		}
+
+		/// <summary>
+		/// START or FINISH of the session that PAYMENT requests run in.
+		/// </summary>
+		public static XDocument CreateSessionRequest(CommandTypes command)
+		{
+			return new XDocument(
+				new XElement("TRANSACTION",
+					new XElement("FUNCTION_TYPE", FunctionTypes.SESSION.ToString()),
+					new XElement("COMMAND", command.ToString())));
+		}
+
 		public static XDocument CreateStatusRequest()
 		{
 			return new XDocument(
