@@ -332,7 +332,7 @@ namespace MelveDex.Plugin.Verifone.Point.Standard
             // MAC must be valid Base64 or Convert.FromBase64String throws FormatException here. A
             // new key takes effect on the next call because MAC is re-read from the store each
             // time.
-            var hmac = new System.Security.Cryptography.HMACSHA256(Convert.FromBase64String(MAC));
+            using var hmac = new System.Security.Cryptography.HMACSHA256(Convert.FromBase64String(MAC));
             var mac = hmac.ComputeHash(aboutArray);
             // HMAC-SHA256 always yields 32 bytes, so the result is always a 44-character Base64
             // string that ends in one '=' pad.

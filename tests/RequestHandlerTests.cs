@@ -95,8 +95,8 @@ namespace MelveDex.Plugin.Verifone.Point.Standard.Tests
         public void ReportChoosesItsCommandAndSplitsDetailFields()
         {
             XElement summary = RequestHandler.CreateReportRequest(ReceiptType.DaySummary, 7, "A:1,B=2,,C").Root;
-            Assert.Equal("PRESETTLEMENT", summary.Element("COMMAND").Value);
-            Assert.Equal("DAYSUMMARY", RequestHandler.CreateReportRequest(ReceiptType.Transaction, 1, null).Root.Element("COMMAND").Value);
+            Assert.Equal("DAYSUMMARY", summary.Element("COMMAND").Value);
+            Assert.Equal("PRESETTLEMENT", RequestHandler.CreateReportRequest(ReceiptType.Transaction, 1, null).Root.Element("COMMAND").Value);
 
             XElement search = summary.Element("SEARCHFIELDS");
             Assert.Equal(DateTime.Now.AddDays(-7).ToString("yyyy.MM.dd"), search.Element("START_TRANS_DATE").Value);

@@ -162,7 +162,7 @@ namespace MelveDex.Plugin.Verifone.Point.Standard.COM
 
 					// The original transaction id is required; without it an exception is thrown
 					// and no document is returned.
-					if (String.IsNullOrEmpty(finalizePreAuth.OriginalIds.EFTTransactionId))
+					if (String.IsNullOrEmpty(finalizePreAuth.OriginalIds?.EFTTransactionId))
 					{
 						PluginLogger.Log(LoggingLevel.Error, "FinalizePreAuth is missing OriginalEFTTransactionId");
 						throw new EFTArgumentException(EFTException.EFTErrorCode.FileIO, ParamName.TransactionId, "Request parameter invalid");
@@ -302,7 +302,7 @@ namespace MelveDex.Plugin.Verifone.Point.Standard.COM
 				new XElement("TRANSACTION",
 					new XElement("FUNCTION_TYPE", FunctionTypes.REPORT.ToString()),
 					new XElement("COMMAND",
-					receiptType.Equals(ReceiptType.DaySummary) ? CommandTypes.PRESETTLEMENT.ToString() : CommandTypes.DAYSUMMARY.ToString()),
+					receiptType.Equals(ReceiptType.DaySummary) ? CommandTypes.DAYSUMMARY.ToString() : CommandTypes.PRESETTLEMENT.ToString()),
 					new XElement("MAX_NUM_RECORDS_RETURNED", "8000"),
 					new XElement("SEARCHFIELDS",
 						new XElement("START_TRANS_DATE", DateTime.Now.AddDays(-numberOfDays).ToString("yyyy.MM.dd")),
