@@ -327,16 +327,15 @@ namespace MelveDex.Plugin.Verifone.Point.Standard
             // The HMAC covers the UTF-8 bytes of the counter exactly as the caller formats it. The
             // terminal has to compute over the same text, so "5" and "05" give different
             // signatures. For example, "5" is the single byte 0x35.
-            var aboutArray = Encoding.UTF8.GetBytes(counter);
+            var counterBytes = Encoding.UTF8.GetBytes(counter);
             // The stored shared key is decoded as Base64 on every call, so the value saved through
             // MAC must be valid Base64 or Convert.FromBase64String throws FormatException here. A
             // new key takes effect on the next call because MAC is re-read from the store each
             // time.
             using var hmac = new System.Security.Cryptography.HMACSHA256(Convert.FromBase64String(MAC));
-            var mac = hmac.ComputeHash(aboutArray);
             // HMAC-SHA256 always yields 32 bytes, so the result is always a 44-character Base64
             // string that ends in one '=' pad.
-            return Convert.ToBase64String(mac);
+            return Convert.ToBase64String(hmac.ComputeHash(counterBytes));
         }
     }
 }
