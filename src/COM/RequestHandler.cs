@@ -393,14 +393,14 @@ namespace MelveDex.Plugin.Verifone.Point.Standard.COM
 		{
 			switch (tenderType)
 			{
-				case (TenderType.Debit):
+				case TenderType.Debit:
 					return "DEBIT";
-				case (TenderType.Gift):
+				case TenderType.Gift:
 					return "GIFT";
-				case (TenderType.EBT):
+				case TenderType.EBT:
 				case TenderType.EBTCash:
 					return "EBT";
-				case (TenderType.FSA):
+				case TenderType.FSA:
 					return "FSA";
 				default:
 					return "CREDIT";
